@@ -12,8 +12,9 @@ using Xunit;
 // The program as a user starts it (stubs/start), its log, and the end of what it started.
 sealed class Launch : IDisposable
 {
-    public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+    static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
     static readonly string LogFile = Path.Combine(Root, "src/bin/Debug/net48/data/server.log");
+    const string KernelMatch = "-- --app=http://127.0.0.1:50325/";
     public readonly Process Launcher;
 
     public Launch()
@@ -25,14 +26,15 @@ sealed class Launch : IDisposable
 
     public string WaitFor(string pattern)
     {
+        string log = "";
         for (int i = 0; i < 300; i++)
         {
-            string log = File.Exists(LogFile) ? File.ReadAllText(LogFile) : "";
+            log = File.Exists(LogFile) ? File.ReadAllText(LogFile) : "";
             Match m = Regex.Match(log, pattern);
             if (m.Success) return m.Groups[m.Groups.Count - 1].Value;
             Thread.Sleep(200);
         }
-        Assert.Fail("no line /" + pattern + "/ in server.log:\n" + (File.Exists(LogFile) ? File.ReadAllText(LogFile) : ""));
+        Assert.Fail("no line /" + pattern + "/ in server.log:\n" + log);
         return null;
     }
 
@@ -50,11 +52,11 @@ sealed class Launch : IDisposable
         catch (WebException) { return false; }
     }
 
-    public static string KernelPid() { return Sh("pgrep -o -f -- --app=http://127.0.0.1:50325/"); }
+    public static string KernelPid() { return Sh("pgrep -o -f " + KernelMatch); }
 
     public void Dispose()
     {
-        Sh("pkill -f -- --app=http://127.0.0.1:50325/");
+        Sh("pkill -f " + KernelMatch);
         if (!Launcher.WaitForExit(15000)) Launcher.Kill();
     }
 }
